@@ -86,10 +86,12 @@ namespace PartReadouts {
         bool picking, choosing, uiHidden;
         int hudId, pickerId, nextWindowId;
         /// <summary>
-        /// Pin queued for removal by an X button; OnGUI removes it only during a Layout event, so
-        /// the list does not change between the Layout and Repaint passes of one frame.
+        /// Pin queued for removal by an X button or an unticked picker row, and pin queued by a
+        /// ticked row; OnGUI applies them only during a Layout event, so the list does not change
+        /// between a Layout pass and the events after it.
         /// </summary>
         Pin removing;
+        Pin adding;
         Vector2 listScroll;
         /// <summary>
         /// Number of pins on the active vessel at the last hud layout; -1 makes the first
@@ -295,11 +297,13 @@ namespace PartReadouts {
                     pin.placed = pin.rect;
                 }
             }
-            // Deferred removal happens on Layout, before the frame's controls are built, and Save
-            // persists it.
-            if (removing != null && Event.current.type == EventType.Layout) {
+            // Deferred changes happen on Layout, before the frame's controls are built, and Save
+            // persists them.
+            if ((removing != null || adding != null) && Event.current.type == EventType.Layout) {
                 pins.Remove(removing);
+                if (adding != null) AddPin(adding, float.NaN, float.NaN);
                 removing = null;
+                adding = null;
                 Save();
             }
             // When the number of listed pins changes, height is zeroed so GUILayout.Window
@@ -856,13 +860,12 @@ namespace PartReadouts {
             bool watching = existing != null;
             bool toggled = GUILayout.Toggle(watching, title + "  [" + moduleName + "]");
             if (toggled == watching) return;
+            // The hud may already have handled this event, so the change is only queued; OnGUI
+            // applies it on the next Layout and saves it.
             if (toggled)
-                AddPin(new Pin { part = selected.persistentId, module = module, moduleName = moduleName, field = field, color = lastColor, scale = lastScale, mode = lastMode, shownMode = lastMode },
-                    float.NaN, float.NaN);
+                adding = new Pin { part = selected.persistentId, module = module, moduleName = moduleName, field = field, color = lastColor, scale = lastScale, mode = lastMode, shownMode = lastMode };
             else
-                pins.Remove(existing);
-            // Each toggle that changes something is saved at once.
-            Save();
+                removing = existing;
         }
 
         void AddPin(Pin pin, float x, float y) {

@@ -85,10 +85,12 @@ namespace PartReadouts {
         private int pickerId;
         private int nextWindowId;
         /// <summary>
-        /// Pin queued by an X button. OnGUI takes it out on the next Layout event, so a Layout pass
-        /// and the Repaint after it draw the same windows.
+        /// Pin queued by an X button or an unticked picker row, and pin queued by a ticked row.
+        /// OnGUI applies both on the next Layout event, so a Layout pass and the events after it
+        /// draw the same windows and panel rows.
         /// </summary>
         private Pin removing;
+        private Pin adding;
         private Vector2 listScroll;
         /// <summary>
         /// hoverNow is the pin whose panel row is under the cursor in the current Repaint.
@@ -502,11 +504,14 @@ namespace PartReadouts {
                 }
             }
 
-            // Removing on Layout keeps the set of windows the same between a Layout pass and the
-            // Repaint that follows it.
-            if (removing != null && Event.current.type == EventType.Layout) {
+            // Changing the list on Layout keeps the set of windows and panel rows the same between
+            // a Layout pass and the events that follow it.
+            if ((removing != null || adding != null) && Event.current.type == EventType.Layout) {
                 pins.Remove(removing);
+                if (adding != null)
+                    AddPin(adding, float.NaN, float.NaN);
                 removing = null;
+                adding = null;
                 Save();
             }
 
@@ -1740,10 +1745,11 @@ namespace PartReadouts {
             GUILayout.EndHorizontal();
             if (wanted == shown)
                 return;
-            // New pins copy the last colour, scale and mode; the NaN position lets AddPin place
-            // them.
+            // New pins copy the last colour, scale and mode. The panel may already have handled
+            // this event, so the change is only queued; OnGUI applies it on the next Layout, places
+            // a new pin with AddPin and saves.
             if (wanted)
-                AddPin(new Pin {
+                adding = new Pin {
                     part = part.persistentId,
                     module = module,
                     moduleName = moduleName,
@@ -1752,10 +1758,9 @@ namespace PartReadouts {
                     scale = lastScale,
                     mode = lastMode,
                     shownMode = lastMode
-                }, float.NaN, float.NaN);
+                };
             else
-                pins.Remove(existing);
-            Save();
+                removing = existing;
         }
 
         private void AddPin(Pin pin, float x, float y) {
