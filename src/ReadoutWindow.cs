@@ -599,14 +599,14 @@ namespace PartReadouts {
                 float bestDistance = float.MaxValue;
                 foreach (float x in xs)
                     foreach (float y in ys) {
-                        Rect sloted = new Rect(x, y, wanted.width, wanted.height);
+                        Rect slot = new Rect(x, y, wanted.width, wanted.height);
                         float distance = (x - wanted.x) * (x - wanted.x) +
                                          (y - wanted.y) * (y - wanted.y);
                         if (distance >= bestDistance ||
-                            OnScreen(sloted) != sloted ||
-                            !Free(sloted, others))
+                            OnScreen(slot) != slot ||
+                            !Free(slot, others))
                             continue;
-                        best = sloted;
+                        best = slot;
                         bestDistance = distance;
                     }
             }
@@ -973,10 +973,10 @@ namespace PartReadouts {
                         continue;
                     // Texture v counts up from the bottom, so screen row 0 takes the band from
                     // 0.75 to 1 and row 2 the band from 0 to 0.25.
-                    Rect texture = new Rect(us[col], us[3 - row - 1],
+                    Rect coords = new Rect(us[col], us[3 - row - 1],
                         us[col + 1] - us[col], us[3 - row] - us[3 - row - 1]);
                     GUI.DrawTextureWithTexCoords(new Rect(xs[col], ys[row], w, h),
-                        mask, texture);
+                        mask, coords);
                 }
         }
 
@@ -1031,11 +1031,11 @@ namespace PartReadouts {
             for (int py = 0; py < size; py++)
                 for (int px = 0; px < size; px++) {
                     float r = 0f, g = 0f, b = 0f, covered = 0f;
-                    const int one = 3;
-                    for (int sy = 0; sy < one; sy++)
-                        for (int sx = 0; sx < one; sx++) {
-                            float x = ((px + (sx + 0.5f) / one) / size) * 2f - 1f;
-                            float y = ((py + (sy + 0.5f) / one) / size) * 2f - 1f;
+                    const int samples = 3;
+                    for (int sy = 0; sy < samples; sy++)
+                        for (int sx = 0; sx < samples; sx++) {
+                            float x = ((px + (sx + 0.5f) / samples) / size) * 2f - 1f;
+                            float y = ((py + (sy + 0.5f) / samples) / size) * 2f - 1f;
                             Color color = FastenerPixel(style, x, y);
                             r += color.r * color.a;
                             g += color.g * color.a;
@@ -1044,7 +1044,7 @@ namespace PartReadouts {
                         }
                     Color pixel = covered > 0f
                         ? new Color(r / covered, g / covered, b / covered,
-                                    covered / (one * one))
+                                    covered / (samples * samples))
                         : Color.clear;
                     texture.SetPixel(px, size - 1 - py, pixel);
                 }
@@ -1107,19 +1107,19 @@ namespace PartReadouts {
             float xn = x / 0.84f;
             float yn = y / 0.84f;
             float r = d / 0.84f;
-            float bulge2 = Mathf.Sqrt(Mathf.Max(0f, 1f - r * r));
-            float lit = Mathf.Clamp(-0.45f * xn - 0.55f * yn + 0.75f * bulge2,
+            float domeBulge = Mathf.Sqrt(Mathf.Max(0f, 1f - r * r));
+            float lit = Mathf.Clamp(-0.45f * xn - 0.55f * yn + 0.75f * domeBulge,
                                     0f, 1f);
-            float shade2 = 0.20f + 0.80f * lit;
+            float domeShade = 0.20f + 0.80f * lit;
 
             // A catchlight patch toward the upper left.
             float gloss = Mathf.Max(0f,
                 1f - (Mathf.Pow(xn + 0.4f, 2f) + Mathf.Pow(yn + 0.42f, 2f)) * 40f);
 
             Color skin = new Color(
-                metal.r * shade2 + gloss * 0.35f,
-                metal.g * shade2 + gloss * 0.35f,
-                metal.b * shade2 + gloss * 0.35f);
+                metal.r * domeShade + gloss * 0.35f,
+                metal.g * domeShade + gloss * 0.35f,
+                metal.b * domeShade + gloss * 0.35f);
             Color groove = new Color(0.05f, 0.05f, 0.06f);
 
             // Head slot: a line across for a screw, a cross for phillips.
@@ -1283,11 +1283,11 @@ namespace PartReadouts {
         private static void DrawColorEditor(Pin pin, float width) {
             float scale = pin.scale;
             float top = HeaderHeight + ValueHeight;
-            float l = (width - 2 * Edge) / Presets.Length;
+            float slot = (width - 2 * Edge) / Presets.Length;
 
             for (int i = 0; i < Presets.Length; i++) {
-                Rect swatch = new Rect((Edge + i * l + 2f) * scale, top * scale,
-                    (l - 4f) * scale, 14f * scale);
+                Rect swatch = new Rect((Edge + i * slot + 2f) * scale, top * scale,
+                    (slot - 4f) * scale, 14f * scale);
                 Box(swatch, Presets[i]);
                 if (GUI.Button(swatch, GUIContent.none, GUIStyle.none))
                     pin.color = Presets[i];
@@ -1342,18 +1342,18 @@ namespace PartReadouts {
             texture.wrapMode = TextureWrapMode.Clamp;
             // Each pixel samples a 4 by 4 grid; alpha is the share of samples inside the shape and
             // the colour is white, so the icon takes its tint from GUI.color.
-            const int one = 4;
+            const int samples = 4;
             for (int y = 0; y < 64; y++)
                 for (int x = 0; x < 64; x++) {
                     int inside = 0;
-                    for (int sy = 0; sy < one; sy++)
-                        for (int sx = 0; sx < one; sx++)
-                            if (InPalette(x + (sy + 0.5f) / one,
-                                          y + (sx + 0.5f) / one))
+                    for (int sy = 0; sy < samples; sy++)
+                        for (int sx = 0; sx < samples; sx++)
+                            if (InPalette(x + (sy + 0.5f) / samples,
+                                          y + (sx + 0.5f) / samples))
                                 inside++;
                     // Rows are flipped so InPalette's y counts down from the top.
                     texture.SetPixel(x, 63 - y, new Color(1f, 1f, 1f,
-                        inside / (float)(one * one)));
+                        inside / (float)(samples * samples)));
                 }
             texture.Apply();
             return texture;
@@ -1566,7 +1566,7 @@ namespace PartReadouts {
 
             // Each module with fields to show, or a control surface:
 
-            List<int> engines = new List<int>();
+            List<int> modules = new List<int>();
             Dictionary<string, int> names = new Dictionary<string, int>();
             // The first pass keeps the module indices to list and counts each title, so the second
             // pass can number titles that repeat.
@@ -1574,7 +1574,7 @@ namespace PartReadouts {
                 bool steers = selected.Modules[m] is ModuleControlSurface;
                 if (PickerFields(selected.Modules[m]).Count == 0 && !steers)
                     continue;
-                engines.Add(m);
+                modules.Add(m);
                 string title = ModuleTitle(selected, selected.Modules[m]);
                 int n;
                 names.TryGetValue(title, out n);
@@ -1582,7 +1582,7 @@ namespace PartReadouts {
             }
 
             Dictionary<string, int> numbers = new Dictionary<string, int>();
-            foreach (int m in engines) {
+            foreach (int m in modules) {
                 PartModule module = selected.Modules[m];
                 string title = ModuleTitle(selected, module);
                 if (names[title] > 1) {
