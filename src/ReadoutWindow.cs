@@ -112,9 +112,8 @@ namespace PartReadouts {
         private const string HoverLock = "PartReadoutsHover";
         private bool hoverLocked;
         /// <summary>
-        /// SnapDistance is the snapping range in pixels and also serves as a 10 unit offset in
-        /// glyph layouts. CharStep is the width of one character cell in glyph units, and SmallText
-        /// the scale of label text against the value.
+        /// SnapDistance is the snapping range in pixels. CharStep is the width of one character
+        /// cell in glyph units, and SmallText the scale of label text against the value.
         /// </summary>
         private const float SnapDistance = 10f;
         private const float CharStep = 18f;
@@ -666,7 +665,7 @@ namespace PartReadouts {
         private void DrawHud(int id) {
             // The close button sits at the panel's top right. SetFalse is passed false, so the
             // button's off callback is not invoked and ClosePanel is called directly.
-            if (GUI.Button(new Rect(hud.width - 28f, 4f, 22f, HeaderHeight), "X")) {
+            if (GUI.Button(new Rect(hud.width - 28f, 4f, 22f, 20f), "X")) {
                 if (button != null)
                     button.SetFalse(false);
                 ClosePanel();
@@ -784,7 +783,7 @@ namespace PartReadouts {
         /// give 158, and FullWidth adds 14 for the frame, giving 172.
         /// </summary>
         private static float BaseWidth(Pin pin) {
-            return pin.cells * CharStep + SnapDistance + 4f;
+            return pin.cells * CharStep + 14f;
         }
 
         // The frame adds its width on both sides.
@@ -845,8 +844,8 @@ namespace PartReadouts {
                 pin.rect.width - 2 * frame, pin.rect.height - 2 * frame));
 
             Rect colorRect = new Rect(Edge * scale, Edge * scale, 14f * scale, 14f * scale);
-            Rect gridRect = new Rect(6f * scale, 7f * scale, SnapDistance * scale,
-                SnapDistance * scale);
+            Rect gridRect = new Rect(6f * scale, 7f * scale, 10f * scale,
+                10f * scale);
 
             if (palette == null)
                 palette = MakePalette();
@@ -865,7 +864,7 @@ namespace PartReadouts {
                 9f * scale, 9f * scale);
             GUI.color = Color.gray;
             for (int i = 0; i <= 8; i++) {
-                float step = i * SmallText * scale;
+                float step = i * 0.5f * scale;
                 float block = closeRect.x + 2.5f * scale + step;
                 GUI.DrawTexture(new Rect(block, closeRect.y + 2f * scale + step,
                     scale, scale), Texture2D.whiteTexture);
@@ -878,7 +877,7 @@ namespace PartReadouts {
             // How many half size characters fit on the label line: each takes 9 units (18 × 0.5)
             // after 19 units at the left and 12 at the right. Example: width 158 gives (158 − 31)
             // / 9, so 14 characters.
-            int room = (int)((width - 19f - 12f) / 9f) ;
+            int room = (int)((width - 19f - 12f) / (SmallText * CharStep));
             DrawText(Fit(field, room), 19f * scale, 6f * scale,
                 scale * SmallText, pin.color);
 
@@ -1348,8 +1347,8 @@ namespace PartReadouts {
                     int inside = 0;
                     for (int sy = 0; sy < samples; sy++)
                         for (int sx = 0; sx < samples; sx++)
-                            if (InPalette(x + (sy + 0.5f) / samples,
-                                          y + (sx + 0.5f) / samples))
+                            if (InPalette(x + (sx + 0.5f) / samples,
+                                          y + (sy + 0.5f) / samples))
                                 inside++;
                     // Rows are flipped so InPalette's y counts down from the top.
                     texture.SetPixel(x, 63 - y, new Color(1f, 1f, 1f,
@@ -1451,7 +1450,7 @@ namespace PartReadouts {
                 // the baseline, in the 5 unit gap after the previous glyph, which is 13 units
                 // wide.
                 if (IsDot(c)) {
-                    Bar(-1f * 4f, 21f, 3f, 3f);
+                    Bar(-4f, 21f, 3f, 3f);
                 } else {
                     DrawChar(c);
                     x += CharStep * size;
@@ -1481,7 +1480,7 @@ namespace PartReadouts {
                 // The percent slash is nine 3 unit squares stepping from upper right to lower
                 // left.
                 for (int i = 0; i <= 8; i++)
-                    Bar(SnapDistance - i * 1.25f, 2f + i * 2.25f, 3f, 3f);
+                    Bar(10f - i * 1.25f, 2f + i * 2.25f, 3f, 3f);
                 return;
             }
             if (c == '#') {
