@@ -451,9 +451,8 @@ namespace PartReadouts {
                 if (!Read(part, pin, out label, out value))
                     continue;
 
-                // The window callback closes over current, field and text, which hold this pin's
-                // values for the frame.
-                Pin current = pin;
+                // The window callback closes over pin, field and text, which hold this pin's values
+                // for the frame.
                 // Both strings lose tags and digit group separators, become upper case and are
                 // capped at 32 characters.
                 string text = Clean(value);
@@ -485,7 +484,7 @@ namespace PartReadouts {
                 // drag nor a size change leaves the window partly off screen. GUIStyle.none makes
                 // the window draw no background of its own.
                 pin.rect = OnScreen(GUI.Window(pin.windowId, OnScreen(pin.rect),
-                    id => DrawReadout(current, field, text), GUIContent.none,
+                    id => DrawReadout(pin, field, text), GUIContent.none,
                     GUIStyle.none));
 
                 // An open editor stays in front and is not settled; otherwise a
